@@ -1,0 +1,244 @@
+using System;
+using System.Linq;
+using System.Text;
+using System.Collections.Generic;
+using JetBrains.EntityFramework.Features.Util;
+using JetBrains.Metadata.Reader.API;
+using JetBrains.ProjectModel;
+using JetBrains.Rider.StarterKit.CreateMigration;
+using StarterKitDevelopment.Common;
+using JetBrains.ReSharper.Psi;
+using JetBrains.ReSharper.Psi.CSharp;
+using JetBrains.ReSharper.Psi.CSharp.Tree;
+using JetBrains.ReSharper.Psi.Tree;
+using JetBrains.Util;
+using StarterKitDevelopment.File;
+
+namespace StarterKitDevelopment.CreateMigration
+{
+    /// <summary>
+    /// Builds one FluentMigrator migration class for the selected class: Up creates a table named
+    /// after the pluralized class name and Down deletes that table.
+    /// </summary>
+    public class MigrationImplFactory
+    {
+        private readonly IClassDeclaration _class;
+        private readonly CodeGenSettings _settings;
+        private readonly ISolution _solution;
+        private readonly string _dateTimeHash;
+        /// <summary>
+        /// Keys are fully qualified CLR names and values are the FluentMigrator column-type calls.
+        /// A property whose type is not listed here only gets a column if it is an enum value or a
+        /// value object.
+        /// </summary>
+        private readonly Dictionary<string, string> _typeMappings;
+
+        /// <summary>
+        /// Up, Down and the class name all read this, so the table they create, drop and name
+        /// always match. For example, Order gives Orders and the class AddOrdersTable.
+        /// </summary>
+        private string TableName => ((IDeclaration)_class).DeclaredName.Pluralize();
+
+        public MigrationImplFactory(
+            IClassDeclaration @class,
+            CodeGenSettings settings,
+            ISolution solution,
+            string dateTimeHash)
+        {
+            this._class = @class;
+            this._settings = settings;
+            this._dateTimeHash = dateTimeHash;
+            this._solution = solution;
+            // Filled before any generation method runs, since ProcessProperties and
+            // GetPropSettings read it.
+            this._typeMappings = this.InitializeTypeMappings();
+        }
+
+        private Dictionary<string, string> InitializeTypeMappings() =>
+            new Dictionary<string, string>
+            {
+                { "System.Int32", ".AsInt32()" },
+                { "System.Int64",  ".AsInt64()" },
+                { "System.Double", ".AsDouble()" },
+                { "System.Guid", ".AsGuid()" },
+                { "System.DateTimeOffset", ".AsDateTimeOffset()" },
+                { "System.Boolean", ".AsBoolean()" },
+                { "System.String", ".AsString()" }
+            };
+
+        public FileGenerationResult CreateImplementation()
+        {
+            var factory = CSharpElementFactory.GetInstance(_class);
+            var implFile = GetInitialMigration(factory);
+            // The template in GetInitialMigration declares exactly one class, so First picks that
+            // class.
+            var result = implFile.Descendants<IClassDeclaration>().First();
+            AddUpMethod(result, factory);
+            AddDownMethod(result, factory);
+            return new FileGenerationResult(implFile);
+        }
+
+
+
+        public void AddUpMethod(
+         IClassDeclaration migration,
+         CSharpElementFactory factory)
+        {
+            var upMethod = (IMethodDeclaration)factory.CreateTypeMemberDeclaration(
+                 "public override void Up()");
+
+            var block = factory.CreateEmptyBlock();
+
+            // The whole fluent chain is one statement ending in ";", so it is parsed with a single
+            // CreateStatement call.
+            var newStatement = factory.CreateStatement(this.ProcessProperties(), Array.Empty<object>());
+            block.AddStatementBefore<ICSharpStatement>(newStatement, null);
+
+            ((ICSharpFunctionDeclaration)upMethod).SetBody(block);
+
+            migration.AddOrReplaceMethodDeclaration(upMethod);
+        }
+
+
+        public void AddDownMethod(
+         IClassDeclaration migration,
+         CSharpElementFactory factory)
+        {
+            var downMethod = (IMethodDeclaration)factory.CreateTypeMemberDeclaration(
+             $@"public override void Down()
+{{
+     Delete.Table(""{TableName}"");
+}}");
+            migration.AddOrReplaceMethodDeclaration(downMethod);
+        }
+
+        /// <summary>
+        /// The attribute takes the raw dateTimeHash text, so it must already be a valid numeric
+        /// literal or the file will not parse.
+        /// </summary>
+        private ICSharpFile GetInitialMigration(CSharpElementFactory factory) // will be the migrationImpl file
+        {
+            ICSharpFile migrationImpl = factory.CreateFile(
+            $@"namespace {_settings.MigrationImplNamespace};
+
+[Migration({_dateTimeHash})]
+public class Add{TableName}Table : Migration
+{{
+}}");
+            var fluentMigratorUsingImport = factory.CreateUsingDirective("FluentMigrator");
+            // The generated code uses FluentMigrator's Migration base, its attribute, and Create
+            // and Delete, so it needs this import.
+            migrationImpl.AddImport(fluentMigratorUsingImport, false);
+            var webinexMigrationUsingImport = factory.CreateUsingDirective("Webinex.Migrations");
+            migrationImpl.AddImport(webinexMigrationUsingImport, false);
+            return migrationImpl;
+        }
+
+        /// <summary>
+        /// Produces "Create.Table(...)" followed by one ".WithColumn" per mapped property.
+        /// Unmatched properties are skipped silently. With no columns, the result is just the table
+        /// call and ";".
+        /// </summary>
+        private string ProcessProperties()
+        {
+            StringBuilder ifNotExistsStringBuilder = new StringBuilder();
+
+            ifNotExistsStringBuilder.AppendLine($"Create.Table(\"{TableName}\")");
+
+            TreeNodeCollection<IPropertyDeclaration> propertyDeclarations = _class.PropertyDeclarations;
+
+            // Events is left out so it never becomes a column.
+            foreach (IPropertyDeclaration propertyDeclaration in propertyDeclarations.Where(x => x.DeclaredName != "Events"))
+            {
+                // When the type cannot be resolved, the lookup key falls back to empty, so the
+                // dictionary lookup returns false instead of throwing.
+                if (this._typeMappings.ContainsKey(propertyDeclaration.Type.GetScalarType()?.GetTypeElement()?.GetTypeElementQualifiedName() ?? string.Empty))
+                {
+                    string propSettings = this.GetPropSettings(propertyDeclaration);
+
+                    // Only a Guid property named Id becomes the primary key. An Id of any other
+                    // type is still added, but without a key.
+                    if (propertyDeclaration.DeclaredName == "Id" && propertyDeclaration.Type.IsGuid())
+                    {
+                        propSettings += ".PrimaryKey()";
+                    }
+
+                    string abc = $".WithColumn(\"{propertyDeclaration.DeclaredName}\", x => x";
+
+                    ifNotExistsStringBuilder.AppendLine(abc);
+                    ifNotExistsStringBuilder.AppendLine(propSettings);
+                    // This uses Append, not AppendLine, so the next ".WithColumn" or the final ";"
+                    // continues on the same line.
+                    ifNotExistsStringBuilder.Append(")");
+                }
+                else if (propertyDeclaration.HasSuperType(this._settings.EnumValueFullyQualifiedName))
+                {
+                    // process enum
+                    this.ProcessEnumValue(ifNotExistsStringBuilder, propertyDeclaration);
+                }
+                else if (propertyDeclaration.HasSuperType(this._settings.ValueObjectFullyQualifiedName))
+                {
+                    // process value object
+                    this.ProcessValueObject(ifNotExistsStringBuilder, propertyDeclaration);
+                }
+            }
+
+            ifNotExistsStringBuilder.Append(";");
+
+            string propertiesText = ifNotExistsStringBuilder.ToString();
+
+            return propertiesText;
+        }
+
+        private void ProcessValueObject(
+            StringBuilder stringBuilder,
+            IPropertyDeclaration propertyDeclaration)
+        {
+            // Looks up the value object's class by its full CLR name and reads its first
+            // declaration. First throws if the class has no declarations in the solution.
+            IClassDeclaration classObject = (IClassDeclaration)this._solution
+                .GetClass(propertyDeclaration.Type.GetScalarType()?.GetClrName().FullName)
+                .GetDeclarations()
+                .First();
+
+            // Every inner property goes through the type map with no check. An inner type that is
+            // not in the map makes the indexer throw KeyNotFoundException.
+            foreach (IPropertyDeclaration innerPropertyDeclaration in classObject.PropertyDeclarations)
+            {
+                string propSetting = this.GetPropSettings(innerPropertyDeclaration);
+
+                // Each column name is the value object's class name, an underscore, and the inner
+                // property name. For example, Address and City give "Address_City".
+                string propertyInit = $".WithColumn(\"{classObject.DeclaredName}_{innerPropertyDeclaration.DeclaredName}\", x => x\r\n      {propSetting})";
+
+                stringBuilder.AppendLine(propertyInit);
+            }
+        }
+
+        public void ProcessEnumValue(
+            StringBuilder stringBuilder,
+            IPropertyDeclaration propertyDeclaration)
+        {
+            // Enum values are stored as their text, up to 250 characters.
+            string configPropType = ".AsString(250)\r\n"
+                + this.GetPropertyNullableOption(propertyDeclaration);
+
+            stringBuilder
+                    .AppendLine($".WithColumn(\"{propertyDeclaration.DeclaredName}\", x => x\r\n     {configPropType})");
+        }
+
+        private string GetPropertyNullableOption(IPropertyDeclaration propertyDeclaration) =>
+            propertyDeclaration.Type.NullableAnnotation == NullableAnnotation.Annotated
+                ? ".Nullable()"
+                : ".NotNullable()";
+
+        /// <summary>
+        /// Callers must make sure the type is in the map. Otherwise the indexer throws.
+        /// </summary>
+        private string GetPropSettings(IPropertyDeclaration propertyDeclaration) =>
+            this._typeMappings[
+                propertyDeclaration.Type.GetScalarType()
+                    ?.GetTypeElement()
+                    ?.GetTypeElementQualifiedName() ?? string.Empty] + "\r\n" + this.GetPropertyNullableOption(propertyDeclaration);
+    }
+}

@@ -5,7 +5,7 @@ namespace StarterKitDevelopment;
 
 public static class StringUtil
 {
-  public static string PascalToCamel(string value)
+  public static string PascalToCamel(this string value)
   {
     // Lowercases only the first character, so "OrderId" becomes "orderId". An empty string throws.
     return value[..1].ToLower() + value[1..];
@@ -30,7 +30,7 @@ public static class StringUtil
   
   private static string[] ES_PLURAL_ENDS = { "s", "sh", "ch", "x", "z" };
   
-  public static string Pluralize(string value)
+  public static string Pluralize(this string value)
   {
     // Case-insensitive, so "Box" becomes "Boxes" and "Order" becomes "Orders".
     return ES_PLURAL_ENDS.Any(x => value.EndsWith(x, StringComparison.InvariantCultureIgnoreCase)) ? value + "es" : value + "s";

@@ -4,7 +4,6 @@ using System.IO;
 using System.Linq;
 using JetBrains.Metadata.Reader.API;
 using JetBrains.ProjectModel;
-using JetBrains.ProjectModel.ProjectsHost;
 using JetBrains.ReSharper.Psi;
 using JetBrains.ReSharper.Psi.CSharp;
 using JetBrains.ReSharper.Psi.CSharp.Tree;
@@ -13,11 +12,9 @@ using JetBrains.ReSharper.Psi.Tree;
 using JetBrains.ReSharper.Psi.Util;
 using JetBrains.ReSharper.Resources.Shell;
 using JetBrains.Util;
-using JetBrains.Util.Interop;
 using StarterKitDevelopment.Attribute;
 using StarterKitDevelopment.Common;
 using StarterKitDevelopment.File;
-using StarterKitDevelopment.RiderActions.NewDtoClasses;
 
 
 namespace StarterKitDevelopment.CreateEndpoint;

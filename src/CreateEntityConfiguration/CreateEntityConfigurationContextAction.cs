@@ -1,10 +1,9 @@
 using System;
-using Descriptors = JetBrains.Rider.StarterKit.CreateEntityConfiguration.Resources;
+using Descriptors = StarterKitDevelopment.Resources;
 using JetBrains.Application.Progress;
 using JetBrains.ReSharper.Feature.Services.ContextActions;
 using JetBrains.ReSharper.Feature.Services.CSharp.ContextActions;
 using JetBrains.ReSharper.Psi.CSharp.Tree;
-using JetBrains.ReSharper.Psi.Files;
 using JetBrains.ReSharper.Psi.Tree;
 using JetBrains.TextControl;
 using JetBrains.Util;

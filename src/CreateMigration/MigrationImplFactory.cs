@@ -5,7 +5,6 @@ using System.Collections.Generic;
 using JetBrains.EntityFramework.Features.Util;
 using JetBrains.Metadata.Reader.API;
 using JetBrains.ProjectModel;
-using JetBrains.Rider.StarterKit.CreateMigration;
 using StarterKitDevelopment.Common;
 using JetBrains.ReSharper.Psi;
 using JetBrains.ReSharper.Psi.CSharp;

@@ -55,7 +55,7 @@ namespace StarterKitDevelopment.CreateRequest
         {
             // Update commands get no result type, so the handler implements IRequestHandler with
             // the request type only.
-            var file = CreateRequest(factory, _method.DeclaredName, requestResultType: null);
+            var file = CreateRequest(factory, _method.DeclaredName, returnType: null);
 
             var commandClass = file.Descendants<IClassDeclaration>().First();
             // Id is added before the parameter properties so the handler can load the aggregate by
@@ -74,7 +74,7 @@ namespace StarterKitDevelopment.CreateRequest
         {
             // Create commands return the new aggregate's Guid, which the handler reads back from
             // its Id.
-            var file = CreateRequest(factory, _method.DeclaredName, requestResultType: "Guid");
+            var file = CreateRequest(factory, _method.DeclaredName, returnType: "Guid");
 
             var commandClass = file.Descendants<IClassDeclaration>().First();
             CreateProps(commandClass, factory);

@@ -4,7 +4,7 @@ using JetBrains.Application.Progress;
 using JetBrains.DataFlow;
 using JetBrains.IDE.UI;
 using JetBrains.IDE.UI.Extensions;
-using JetBrains.IDE.UI.Extensions.BeControls;
+using static JetBrains.IDE.UI.Extensions.BeControls;
 using JetBrains.Lifetimes;
 using JetBrains.ProjectModel;
 using JetBrains.RdBackend.Common.Features.Documents;
@@ -21,6 +21,7 @@ using JetBrains.UI.RichText;
 using JetBrains.Util;
 using JetBrains.Util.Media;
 using StarterKitDevelopment.Common;
+using StarterKitDevelopment.CreateRepository;
 
 namespace StarterKitDevelopment.CreateRequest
 {

@@ -18,6 +18,10 @@ public class FileGenerationResult
         PsiSourceFile = psiSourceFile;
     }
 
+    public FileGenerationResult(ICSharpFile file) : this(file, null)
+    {
+    }
+
     public string RawText => File.GetText();
 
     /// <summary>

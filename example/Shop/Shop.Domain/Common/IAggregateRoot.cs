@@ -1,0 +1,5 @@
+namespace Shop.Domain.Common;
+
+public interface IAggregateRoot
+{
+}

@@ -1,0 +1,6 @@
+namespace Shop.Domain.Common;
+
+public interface IUnitOfWork
+{
+    Task CommitAsync();
+}

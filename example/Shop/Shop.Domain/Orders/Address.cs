@@ -1,0 +1,9 @@
+using Shop.Domain.Common;
+
+namespace Shop.Domain.Orders;
+
+public class Address
+{
+    public string Street { get; }
+    public string City { get; }
+}

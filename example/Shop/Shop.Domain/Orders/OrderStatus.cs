@@ -1,0 +1,7 @@
+using Shop.Domain.Common;
+
+namespace Shop.Domain.Orders;
+
+public class OrderStatus
+{
+}

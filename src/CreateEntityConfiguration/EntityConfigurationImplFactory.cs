@@ -100,14 +100,14 @@ public class EntityConfigurationImplFactory(
             body.AddStatementBefore(statement, null);
         }
 
-        if (@class.PropertyDeclarations.Any(x => x.DeclaredName == "Id") &&
+        if (@class.PropertyDeclarations.Any(x => x.DeclaredName == "Events") &&
             references.All(x => x.NameIdentifier?.Name != "Events"))
         {
             var statement = factory.CreateStatement($"builder.Ignore(x => x.Events);");
             body.AddStatementBefore(statement, null);
         }
 
-        if (@class.PropertyDeclarations.Any(x => x.DeclaredName == "Events") &&
+        if (@class.PropertyDeclarations.Any(x => x.DeclaredName == "Id") &&
             references.All(x => x.NameIdentifier?.Name != "Id"))
         {
             var statement = factory.CreateStatement($"builder.HasKey(x => x.Id);");

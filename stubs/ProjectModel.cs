@@ -245,9 +245,10 @@ namespace JetBrains.ReSharper.Psi.Caches
         ISymbolScope GetSymbolScope(LibrarySymbolScope scope, bool caseSensitive);
     }
 
-    public sealed class InvalidateCacheChange(SymbolCacheComponent cache, IEnumerable<IPsiSourceFile> files, bool invalidate)
+    public sealed class InvalidateCacheChange
     {
-        internal IEnumerable<IPsiSourceFile> Files { get; } = files;
+        public InvalidateCacheChange(SymbolCacheComponent cache, IEnumerable<IPsiSourceFile> files, bool invalidate) => Files = files;
+        internal IEnumerable<IPsiSourceFile> Files { get; }
     }
 }
 

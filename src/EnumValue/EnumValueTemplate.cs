@@ -70,11 +70,11 @@ namespace StarterKitDevelopment.EnumValue
 
         if (lastProperty != null)
         {
-          ModificationUtil.AddChildAfter(lastProperty, property);
+          lastProperty = ModificationUtil.AddChildAfter(lastProperty, property);
         }
         else
         {
-          ModificationUtil.AddChildBefore(Body.LastChild, property);
+          lastProperty = ModificationUtil.AddChildBefore(Body.LastChild, property);
         }
         
         yield return property;

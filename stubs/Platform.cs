@@ -44,24 +44,20 @@ namespace JetBrains.Util.Logging
 {
     public static class Logger
     {
-        private sealed class NamedLogger(string name) : JetBrains.Util.ILogger
-        {
-            public override string ToString() => name;
-        }
+        private sealed class NamedLogger : JetBrains.Util.ILogger { }
 
-        public static JetBrains.Util.ILogger GetLogger(string name) => new NamedLogger(name);
+        public static JetBrains.Util.ILogger GetLogger(string name) => new NamedLogger();
     }
 }
 
 namespace JetBrains.Util.Media
 {
-    public readonly record struct JetRgbaColor(byte R, byte G, byte B, byte A);
+    public readonly struct JetRgbaColor { }
 }
 
 namespace JetBrains.UI.RichText
 {
-    [Flags]
-    public enum JetFontStyles { Regular = 0, Bold = 1, Italic = 2 }
+    public enum JetFontStyles { Regular }
 }
 
 namespace JetBrains.TextControl
@@ -95,10 +91,10 @@ namespace JetBrains.ReSharper.Resources.Shell
 
 namespace JetBrains.DataFlow
 {
-    public sealed class Property<T>(string id, T value)
+    public sealed class Property<T>
     {
-        public string Id { get; } = id;
-        public T Value { get; set; } = value;
+        public Property(string id, T value) => Value = value;
+        public T Value { get; set; }
         public void SetValue(T value) => Value = value;
     }
 

@@ -159,7 +159,6 @@ namespace JetBrains.ReSharper.Psi.Modules
 namespace JetBrains.ReSharper.Psi
 {
     using JetBrains.ProjectModel;
-    using JetBrains.ReSharper.Psi.CSharp.Tree;
 
     public interface IDocument
     {
@@ -178,7 +177,6 @@ namespace JetBrains.ReSharper.Psi
         internal PsiModule Module { get; } = module;
         internal FileNode Tree { get; set; }
         internal bool Dirty { get; set; }
-        public ICSharpFile File => Tree;
         public IDocument Document => this;
         public string GetText() => Tree.GetText();
         public VirtualFileSystemPath GetLocation() => new(Path);
@@ -232,7 +230,7 @@ namespace JetBrains.ReSharper.Psi.Caches
 {
     using JetBrains.ProjectModel;
 
-    public enum LibrarySymbolScope { NONE, FULL }
+    public enum LibrarySymbolScope { FULL }
 
     public interface ISymbolScope
     {

@@ -7,7 +7,7 @@ using JetBrains.Util.Media;
 
 namespace JetBrains.Rider.Model.UIAutomation
 {
-    public enum GridOrientation { Horizontal, Vertical }
+    public enum GridOrientation { Vertical }
     public enum BeSizingType { Fill, Fit, WrapContent }
 
     public abstract class BeControl { }
@@ -17,10 +17,7 @@ namespace JetBrains.Rider.Model.UIAutomation
         public IReadOnlyList<BeControl> Children { get; } = children;
     }
 
-    public sealed class BeRichText(string text) : BeControl
-    {
-        public string Text { get; } = text;
-    }
+    public sealed class BeRichText : BeControl { }
 
     public sealed class BeCheckbox(string text) : BeControl
     {
@@ -33,10 +30,9 @@ namespace JetBrains.Rider.Model.UIAutomation
         public Property<string> Text { get; } = new(nameof(BeTextBox), "");
     }
 
-    public sealed class BeDialog(BeControl content, string title) : BeControl
+    public sealed class BeDialog(BeControl content) : BeControl
     {
         public BeControl Content { get; } = content;
-        public string Title { get; } = title;
         internal Action OnOk { get; set; }
         internal Property<bool> OkEnabled { get; set; }
 
@@ -71,7 +67,7 @@ namespace JetBrains.IDE.UI.Extensions
             new(controls.Select(c => c.Item1).ToList());
 
         public static BeRichText GetRichText(string text, JetFontStyles? style = null, JetRgbaColor? foreground = null, JetRgbaColor? background = null, bool wrap = false) =>
-            new(text);
+            new();
 
         public static BeCheckbox GetCheckBox(string text, string id) => new(text);
 
@@ -79,7 +75,7 @@ namespace JetBrains.IDE.UI.Extensions
 
         public static Property<string> GetTextLive(this BeTextBox textBox, Lifetime lifetime) => textBox.Text;
 
-        public static BeDialog GetDialog(this BeControl content, string title, string id) => new(content, title);
+        public static BeDialog GetDialog(this BeControl content, string title, string id) => new(content);
 
         public static BeDialog WithOkButton(this BeDialog dialog, Lifetime lifetime, Action onOk, Property<bool> enabled = null)
         {

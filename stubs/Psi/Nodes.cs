@@ -27,7 +27,6 @@ namespace JetBrains.ReSharper.Psi
         public IPsiModule GetPsiModule() => Root.Module ?? Root.SourceFile?.Module;
         public IResolveContext GetResolveContext() => GetPsiModule();
         public ICSharpStatement GetContainingStatement() => this.GetContainingNode<ICSharpStatement>();
-        public override string ToString() => GetText();
 
         private Node Sibling(int step)
         {

@@ -31,7 +31,7 @@ namespace JetBrains.ReSharper.Psi
     public enum AccessRights { PUBLIC, INTERNAL, PROTECTED, PRIVATE }
     public enum AccessorKind { GETTER, SETTER }
     public enum ParameterKind { VALUE }
-    public enum NullableAnnotation { Unknown, NotAnnotated, Annotated }
+    public enum NullableAnnotation { NotAnnotated, Annotated }
 
     public interface IResolveContext { }
 
@@ -150,11 +150,10 @@ namespace JetBrains.ReSharper.Psi
     internal sealed class DeclaredType(ITypeElement element, string written, IType[] typeArguments,
         NullableAnnotation annotation = NullableAnnotation.NotAnnotated) : IDeclaredType
     {
-        private static readonly Dictionary<string, string> Keywords = new()
+        internal static readonly Dictionary<string, string> Keywords = new()
         {
-            ["System.String"] = "string", ["System.Int32"] = "int", ["System.Int64"] = "long", ["System.Boolean"] = "bool",
-            ["System.Double"] = "double", ["System.Decimal"] = "decimal", ["System.Object"] = "object",
-            ["System.Byte"] = "byte", ["System.Int16"] = "short", ["System.Single"] = "float", ["System.Char"] = "char",
+            ["System.String"] = "string", ["System.Int32"] = "int", ["System.Int64"] = "long",
+            ["System.Boolean"] = "bool", ["System.Double"] = "double", ["System.Object"] = "object",
         };
 
         public NullableAnnotation NullableAnnotation { get; } = annotation;
@@ -242,14 +241,8 @@ namespace JetBrains.ReSharper.Psi
                 case ArrayTypeSyntax array:
                     return new ArrayType(Resolve(array.ElementType, context), array.RankSpecifiers[0].Rank);
                 case PredefinedTypeSyntax predefined:
-                    var clr = SyntaxFacts.GetText(predefined.Keyword.Kind()) switch
-                    {
-                        "string" => "System.String", "int" => "System.Int32", "long" => "System.Int64", "bool" => "System.Boolean",
-                        "double" => "System.Double", "decimal" => "System.Decimal", "object" => "System.Object",
-                        "byte" => "System.Byte", "short" => "System.Int16", "float" => "System.Single", "char" => "System.Char",
-                        var other => other,
-                    };
-                    return new DeclaredType(FindByClrName(context.GetPsiModule(), clr), syntax.ToString(), []);
+                    var clr = DeclaredType.Keywords.FirstOrDefault(k => k.Value == predefined.Keyword.Text).Key;
+                    return new DeclaredType(clr == null ? null : FindByClrName(context.GetPsiModule(), clr), syntax.ToString(), []);
                 case NameSyntax name:
                     var arity = name is GenericNameSyntax g ? g.Arity : name is QualifiedNameSyntax { Right: GenericNameSyntax qg } ? qg.Arity : 0;
                     var plain = name is QualifiedNameSyntax q ? q.Left + "." + q.Right.Identifier.Text : ((SimpleNameSyntax)name).Identifier.Text;

@@ -1,5 +1,4 @@
 // Stand-in for Rider's SDK (not the real SDK): a small mutable PSI tree mirrored from Roslyn's syntax tree. See README.md.
-using System.Text;
 using JetBrains.ReSharper.Psi.CSharp.Tree;
 using JetBrains.ReSharper.Psi.Modules;
 using JetBrains.ReSharper.Psi.Tree;
@@ -40,7 +39,7 @@ namespace JetBrains.ReSharper.Psi
         internal Token FirstToken => Tokens().FirstOrDefault();
         internal Token LastToken => Tokens().LastOrDefault();
 
-        internal virtual Node Clone()
+        internal Node Clone()
         {
             var copy = (Node)MemberwiseClone();
             copy.Up = null;

@@ -454,7 +454,7 @@ namespace JetBrains.ReSharper.Psi
 
         public void AddSuperInterface(IDeclaredType type, bool before)
         {
-            var usage = Mirror.Build(SyntaxFactory.SimpleBaseType(SyntaxFactory.ParseTypeName(type.GetPresentableName(CSharp.CSharpLanguage.Instance))));
+            var usage = Usage(type);
             var bases = Child("bases");
             string tail = null;
             if (bases == null)
@@ -474,10 +474,13 @@ namespace JetBrains.ReSharper.Psi
         {
             var first = SuperTypeUsageNodes.FirstOrDefault();
             if (first != null && TypeOf((Node)first).IsClassType())
-                Replace((Node)first, Mirror.Build(SyntaxFactory.SimpleBaseType(SyntaxFactory.ParseTypeName(type.GetPresentableName(CSharp.CSharpLanguage.Instance)))));
+                Replace((Node)first, Usage(type));
             else
                 AddSuperInterface(type, true);
         }
+
+        private static Node Usage(IDeclaredType type) =>
+            Mirror.Build(SyntaxFactory.SimpleBaseType(SyntaxFactory.ParseTypeName(type.GetPresentableName(CSharp.CSharpLanguage.Instance))));
     }
 
     public sealed class InterfaceNode : ClassLikeNode, IInterfaceDeclaration { }

@@ -114,6 +114,7 @@ namespace JetBrains.ProjectModel
         {
             foreach (var file in Files.Where(f => f.Dirty))
             {
+                file.Tree.ImportPending();
                 System.IO.File.WriteAllText(file.Path, file.Tree.GetText());
                 file.Dirty = false;
             }

@@ -294,6 +294,15 @@ namespace JetBrains.ReSharper.Psi
 
     public class FileNode : Node, ICSharpFile
     {
+        internal readonly HashSet<string> PendingImports = new();
+
+        internal void ImportPending()
+        {
+            foreach (var ns in PendingImports)
+                AddImport(CSharp.CSharpElementFactory.GetInstance(this).CreateUsingDirective(ns));
+            PendingImports.Clear();
+        }
+
         public IEnumerable<IUsingDirective> GetEffectiveUsingDirectives() => this.Descendants<IUsingDirective>();
 
         public IUsingDirective AddImport(IUsingDirective directive, bool saveUsingListPosition = false)
@@ -455,6 +464,7 @@ namespace JetBrains.ReSharper.Psi
         public void AddSuperInterface(IDeclaredType type, bool before)
         {
             var usage = Usage(type);
+            Import(type);
             var bases = Child("bases");
             string tail = null;
             if (bases == null)
@@ -474,9 +484,21 @@ namespace JetBrains.ReSharper.Psi
         {
             var first = SuperTypeUsageNodes.FirstOrDefault();
             if (first != null && TypeOf((Node)first).IsClassType())
+            {
                 Replace((Node)first, Usage(type));
+                Import(type);
+            }
             else
                 AddSuperInterface(type, true);
+        }
+
+        /// <summary>Imports the namespace of a type written by its short name, unless the class already has it in scope;
+        /// the using is added when the transaction ends, so the caret's offset holds until then.</summary>
+        private void Import(IDeclaredType type)
+        {
+            var ns = type.GetTypeElement()?.GetContainingNamespace().QualifiedName;
+            if (!string.IsNullOrEmpty(ns) && Root is FileNode file && !Symbols.Scopes(this).Contains(ns + "."))
+                file.PendingImports.Add(ns);
         }
 
         private static Node Usage(IDeclaredType type) =>

@@ -260,12 +260,11 @@ namespace JetBrains.ReSharper.Psi
             return generic?.TypeArgumentList.Arguments.Select(a => Resolve(a, context)).ToArray() ?? [];
         }
 
-        private static IEnumerable<string> Scopes(ITreeNode context)
+        internal static IEnumerable<string> Scopes(ITreeNode context)
         {
-            for (var node = context; node != null; node = node.Parent)
-                if (node is NamespaceNode ns)
-                    for (var name = ns.DeclaredName; name.Length > 0; name = name.Contains('.') ? name[..name.LastIndexOf('.')] : "")
-                        yield return name + ".";
+            var enclosing = string.Join(".", context.ContainingNodes<NamespaceNode>(true).Reverse().Select(n => n.DeclaredName));
+            for (var name = enclosing; name.Length > 0; name = name.Contains('.') ? name[..name.LastIndexOf('.')] : "")
+                yield return name + ".";
             var root = context;
             while (root.Parent != null) root = root.Parent;
             if (root is ICSharpFile file)

@@ -16,7 +16,7 @@ public class JobTests
         string[] aggregateActions = ["Create repository", "Create query", "Create migration", "Create entity configuration"];
 
         Assert.Equal(aggregateActions.Order(), sample.Offered(Order, 5, 14).Order());
-        Assert.Empty(sample.Offered(Address, 5, 14).Intersect(aggregateActions));
+        Assert.Empty(sample.Offered(Address, 3, 14).Intersect(aggregateActions));
     }
 
     [Fact]
@@ -24,10 +24,12 @@ public class JobTests
     {
         using var sample = new Sample();
 
-        Assert.Equal([Address], sample.Run(Address, 5, 14, "Create value object"));
+        Assert.Equal([Address], sample.Run(Address, 3, 14, "Create value object"));
+        Assert.Equal(1, Count(sample.Read(Address), "using Shop.Domain.Common;"));
         sample.Run(Address, 5, 14, "Create value object");
 
         var text = sample.Read(Address);
+        Assert.Equal(1, Count(text, "using Shop.Domain.Common;"));
         Assert.Contains("public class Address : ValueObject\n", text);
         Assert.Contains("public string Street { get; protected init; }", text);
         Assert.Equal(2, Count(text, "protected init;"));
@@ -47,8 +49,9 @@ public class JobTests
     {
         using var sample = new Sample();
 
-        Assert.Equal([OrderStatus], sample.Run(OrderStatus, 5, 14, "Create enum value", "PENDING;PAID;IN_DELIVERY"));
+        Assert.Equal([OrderStatus], sample.Run(OrderStatus, 3, 14, "Create enum value", "PENDING;PAID;IN_DELIVERY"));
         var text = sample.Read(OrderStatus);
+        Assert.Equal(1, Count(text, "using Shop.Domain.Common;"));
         Assert.Contains("public class OrderStatus : EnumValue<string>\n", text);
         Assert.Contains("    public static OrderStatus Pending => new() { Value = \"PENDING\" };\n    public static OrderStatus Paid => new() { Value = \"PAID\" };\n    public static OrderStatus InDelivery => new() { Value = \"IN_DELIVERY\" };", text);
         Assert.Contains("private static HashSet<string> POSSIBLE_VALUES => new HashSet<string>() { Pending.Value, Paid.Value, InDelivery.Value };", text);
@@ -63,6 +66,7 @@ public class JobTests
         Assert.Contains("Paid => new() { Value = \"PAID\" };\n    public static OrderStatus Cancelled => new() { Value = \"CANCELLED\" };\n    public static OrderStatus Refunded => new() { Value = \"REFUNDED\" };", text);
         Assert.Contains("{ Pending.Value, Paid.Value, Cancelled.Value, Refunded.Value }", text);
         Assert.Equal(1, Count(text, " Pending =>"));
+        Assert.Equal(1, Count(text, "using Shop.Domain.Common;"));
         Assert.Equal(1, Count(text, "EnumValue<string>"));
         foreach (var member in new[] { "PossibleValues =>", "OrderStatus()", "OrderStatus(string value)", "Clone()" })
             Assert.Equal(1, Count(text, member));
@@ -73,7 +77,7 @@ public class JobTests
     {
         using var sample = new Sample();
 
-        sample.Run(OrderStatus, 5, 14, "Create enum value", "PENDING;;PAID;");
+        sample.Run(OrderStatus, 3, 14, "Create enum value", "PENDING;;PAID;");
 
         Assert.Contains("{ Pending.Value, Paid.Value }", sample.Read(OrderStatus));
     }
@@ -191,7 +195,7 @@ public class JobTests
         using var sample = new Sample();
 
         Assert.DoesNotContain("Create command", sample.Offered(Order, 36, 18));
-        sample.Run(Address, 5, 14, "Create value object");
+        sample.Run(Address, 3, 14, "Create value object");
         var clone = sample.Read(Address).Split('\n').ToList().FindIndex(l => l.Contains("public Address Clone()")) + 1;
         Assert.DoesNotContain("Create command", sample.Offered(Address, clone, 27));
     }
@@ -234,8 +238,8 @@ public class JobTests
     public void MigrationCreatesTheAggregatesTable()
     {
         using var sample = new Sample();
-        sample.Run(Address, 5, 14, "Create value object");
-        sample.Run(OrderStatus, 5, 14, "Create enum value", "PENDING");
+        sample.Run(Address, 3, 14, "Create value object");
+        sample.Run(OrderStatus, 3, 14, "Create enum value", "PENDING");
 
         var file = Assert.Single(sample.Run(Order, 5, 14, "Create migration"));
 
@@ -259,8 +263,8 @@ public class JobTests
     public void EntityConfigurationMapsTheAggregateAndARerunAddsNothing()
     {
         using var sample = new Sample();
-        sample.Run(Address, 5, 14, "Create value object");
-        sample.Run(OrderStatus, 5, 14, "Create enum value", "PENDING");
+        sample.Run(Address, 3, 14, "Create value object");
+        sample.Run(OrderStatus, 3, 14, "Create enum value", "PENDING");
         const string file = "Shop.Infrastructure/DataAccess/Configurations/OrderConfiguration.cs";
 
         Assert.Equal([file], sample.Run(Order, 5, 14, "Create entity configuration"));

@@ -1,5 +1,3 @@
-using Shop.Domain.Common;
-
 namespace Shop.Domain.Orders;
 
 public class OrderStatus

@@ -464,7 +464,6 @@ namespace JetBrains.ReSharper.Psi
         public void AddSuperInterface(IDeclaredType type, bool before)
         {
             var usage = Usage(type);
-            Import(type);
             var bases = Child("bases");
             string tail = null;
             if (bases == null)
@@ -484,25 +483,20 @@ namespace JetBrains.ReSharper.Psi
         {
             var first = SuperTypeUsageNodes.FirstOrDefault();
             if (first != null && TypeOf((Node)first).IsClassType())
-            {
                 Replace((Node)first, Usage(type));
-                Import(type);
-            }
             else
                 AddSuperInterface(type, true);
         }
 
-        /// <summary>Imports the namespace of a type written by its short name, unless the class already has it in scope;
-        /// the using is added when the transaction ends, so the caret's offset holds until then.</summary>
-        private void Import(IDeclaredType type)
+        /// <summary>A base type usage by the type's short name. Its namespace is imported unless the class already has it
+        /// in scope; the using is added when the transaction ends, so the caret's offset holds until then.</summary>
+        private Node Usage(IDeclaredType type)
         {
             var ns = type.GetTypeElement()?.GetContainingNamespace().QualifiedName;
             if (!string.IsNullOrEmpty(ns) && Root is FileNode file && !Symbols.Scopes(this).Contains(ns + "."))
                 file.PendingImports.Add(ns);
+            return Mirror.Build(SyntaxFactory.SimpleBaseType(SyntaxFactory.ParseTypeName(type.GetPresentableName(CSharp.CSharpLanguage.Instance))));
         }
-
-        private static Node Usage(IDeclaredType type) =>
-            Mirror.Build(SyntaxFactory.SimpleBaseType(SyntaxFactory.ParseTypeName(type.GetPresentableName(CSharp.CSharpLanguage.Instance))));
     }
 
     public sealed class InterfaceNode : ClassLikeNode, IInterfaceDeclaration { }

@@ -78,7 +78,10 @@ public class DtoImplFactory
         {
             var newProp = prop.Copy();
             var setter = newProp.AccessorDeclarations
-                .First(x => x.CSharpKind is CSharpAccessorKind.SETTER or CSharpAccessorKind.INIT);
+                .FirstOrDefault(x => x.CSharpKind is CSharpAccessorKind.SETTER or CSharpAccessorKind.INIT);
+            // A property with neither a setter nor an init accessor, e.g. a get-only or an
+            // expression-bodied one, is not copied.
+            if (setter is null) continue;
             newProp.RemoveAccessorDeclaration(setter);
             if (!dto.PropertyDeclarations.Any(x => x.DeclaredName == newProp.DeclaredName))
             {

@@ -97,9 +97,9 @@ public class EndpointImplFactory
         // depends on this running first.
         InitializeFactory(классКонтроллера);
         var requestResponseType = GetResponseType(); 
-        // Only class and array responses get a DTO and a convert method. Guid, other value types
-        // and no response at all produce none, and null here makes CreateConvertMethod return
-        // null.
+        // Only a class declared in the solution, or an array of one, gets a DTO and a convert
+        // method. Other types and no response at all produce none, and null here makes
+        // CreateConvertMethod return null.
         var endpointReturnDeclaration = requestResponseType.IsClassType() || requestResponseType is IArrayType 
             ? CreateEndpointReturnDeclaration(requestResponseType)
             : null;
@@ -112,7 +112,8 @@ public class EndpointImplFactory
     {
         var responseClrName = requestResponseType.GetScalarType().GetClrName();
         var @class = _solution.GetClass(responseClrName.FullName);
-        var dto = CreateDto(@class);
+        // A type declared outside the solution, e.g. string or Guid[], gets no DTO.
+        var dto = @class?.GetSingleDeclaration() is null ? null : CreateDto(@class);
         return dto;
     }
     
@@ -253,8 +254,11 @@ public class EndpointImplFactory
         IStatementsOwner body, string varName)
     {
         // The convert method always takes and returns arrays. A single value is wrapped in a
-        // collection expression and unwrapped with First(), e.g. Convert([order]).First().
-        body.AddStatementBefore(responseType is IArrayType
+        // collection expression and unwrapped with First(), e.g. Convert([order]).First(). With no
+        // convert method the value is returned as it is.
+        body.AddStatementBefore(convertMethod is null
+            ? Factory.CreateStatement("return " + varName + ";")
+            : responseType is IArrayType
             ? Factory.CreateStatement("return " + convertMethod.DeclaredName + "(" + varName + ");")
             : Factory.CreateStatement("return " + convertMethod.DeclaredName + "([" + varName + "]).First();"));
     }
@@ -316,6 +320,11 @@ public class EndpointImplFactory
         
         var responseClrName = responseType.GetScalarType().GetClrName();
         var responseClass = _solution.GetClass(responseClrName.FullName);
+        if (responseClass?.GetSingleDeclaration() is null)
+        {
+            return "Task<" + responseType.GetPresentableName(CSharpLanguage.Instance) + ">";
+        }
+
         // A DTO file is generated and saved again on each call. CreateImplementation reaches here
         // for class responses both directly and through GetResponseImpl.
         var responseTypeImpl = CreateDto(responseClass);
@@ -338,7 +347,8 @@ public class EndpointImplFactory
     private bool IsDtoNeeded()
     {
         var responseType = GetResponseType();
-        return responseType.IsClassType() || responseType is IArrayType;
+        return (responseType.IsClassType() || responseType is IArrayType)
+               && _solution.GetClass(responseType.GetScalarType().GetClrName().FullName)?.GetSingleDeclaration() is not null;
     }
 
     private IClassDeclaration CreateDto(IClass @class)

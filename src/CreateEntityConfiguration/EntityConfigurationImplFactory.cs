@@ -184,7 +184,7 @@ public class EntityConfigurationImplFactory(
             .First(x => x.ContainingProjectModule?.Name == settings.InfrastructureProject);
 
         var factory = CSharpElementFactory.GetInstance(module);
-        var configurationShortName = settings.InfrastructureProject + ".Configurations." + ConfigurationName;
+        var configurationShortName = settings.ConfigurationImplNamespace + "." + ConfigurationName;
         var configuration = solution.GetClass(configurationShortName);
 
         if (configuration is not null)

@@ -200,15 +200,20 @@ public class Add{TableName}Table : Migration
                 .GetDeclarations()
                 .First();
 
-            // Every inner property goes through the type map with no check. An inner type that is
-            // not in the map makes the indexer throw KeyNotFoundException.
+            // As for the entity's own properties, an inner property whose type is not in the map is
+            // skipped.
             foreach (IPropertyDeclaration innerPropertyDeclaration in classObject.PropertyDeclarations)
             {
+                if (!this._typeMappings.ContainsKey(innerPropertyDeclaration.Type.GetScalarType()?.GetTypeElement()?.GetTypeElementQualifiedName() ?? string.Empty))
+                {
+                    continue;
+                }
+
                 string propSetting = this.GetPropSettings(innerPropertyDeclaration);
 
-                // Each column name is the value object's class name, an underscore, and the inner
-                // property name. For example, Address and City give "Address_City".
-                string propertyInit = $".WithColumn(\"{classObject.DeclaredName}_{innerPropertyDeclaration.DeclaredName}\", x => x\r\n      {propSetting})";
+                // Each column name is the entity's property name, an underscore, and the inner
+                // property name. For example, ShippingAddress and City give "ShippingAddress_City".
+                string propertyInit = $".WithColumn(\"{propertyDeclaration.DeclaredName}_{innerPropertyDeclaration.DeclaredName}\", x => x\r\n      {propSetting})";
 
                 stringBuilder.AppendLine(propertyInit);
             }

@@ -198,6 +198,8 @@ namespace StarterKitDevelopment.CreateRequest
             {
                 // Property types are copied from the method parameters and names Pascal-cased, so
                 // the properties line up with GetHandleMethodParameters.
+                // A parameter named id is already served by the Id property.
+                if (command.PropertyDeclarations.Any(x => x.DeclaredName == StringUtil.CamelToPascal(parameter.DeclaredName))) continue;
                 var prop = factory.CreatePropertyDeclaration(parameter.Type, StringUtil.CamelToPascal(parameter.DeclaredName));
                 prop.SetAccessRights(AccessRights.PUBLIC);
                 var getter = factory.CreateAccessorDeclaration(AccessorKind.GETTER, false);

@@ -109,9 +109,15 @@ public class ValueObjectContextAction : ContextActionBase
           var accessorDeclarations = prop.AccessorDeclarations;
 
           // A property is skipped when it already has a non-getter accessor whose access rights
-          // compare lower than private. Otherwise a protected init accessor is added after its
-          // first accessor.
+          // compare lower than private. A private one is made protected. Otherwise a protected
+          // init accessor is added after its first accessor.
           if (accessorDeclarations.Any(x => x.Kind != AccessorKind.GETTER && x.GetAccessRights() < AccessRights.PRIVATE)) continue;
+          var privateSetter = accessorDeclarations.FirstOrDefault(x => x.Kind != AccessorKind.GETTER);
+          if (privateSetter is not null)
+          {
+            privateSetter.SetAccessRights(AccessRights.PROTECTED);
+            continue;
+          }
 
           var newAccessor = factory.CreateAccessorDeclaration(CSharpAccessorKind.INIT, false);
           newAccessor.SetAccessRights(AccessRights.PROTECTED);

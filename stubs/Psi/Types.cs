@@ -153,7 +153,7 @@ namespace JetBrains.ReSharper.Psi
         internal static readonly Dictionary<string, string> Keywords = new()
         {
             ["System.String"] = "string", ["System.Int32"] = "int", ["System.Int64"] = "long",
-            ["System.Boolean"] = "bool", ["System.Double"] = "double", ["System.Object"] = "object",
+            ["System.Boolean"] = "bool", ["System.Double"] = "double", ["System.Decimal"] = "decimal", ["System.Object"] = "object",
         };
 
         public NullableAnnotation NullableAnnotation { get; } = annotation;

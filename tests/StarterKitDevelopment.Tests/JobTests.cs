@@ -45,6 +45,18 @@ public class JobTests
     }
 
     [Fact]
+    public void ValueObjectMakesAPrivateSetterProtected()
+    {
+        using var sample = new Sample((Address, t => t.Replace("City { get; }", "City { get; private set; }")));
+
+        sample.Run(Address, 3, 14, "Create value object");
+
+        var text = sample.Read(Address);
+        Assert.Contains("public string City { get; protected set; }", text);
+        Assert.Contains("public string Street { get; protected init; }", text);
+    }
+
+    [Fact]
     public void EnumValueWritesTheValuesTypedInItsDialogAndARerunKeepsTheirOrder()
     {
         using var sample = new Sample();
@@ -235,9 +247,36 @@ public class JobTests
     }
 
     [Fact]
+    public void EndpointReturnsATypeDeclaredOutsideTheSolutionAsItIsAndItsDtoSkipsPropertiesWithNoSetter()
+    {
+        static string Request(string name, string response) =>
+            $"using MediatR;\n\nnamespace Shop.Application.Orders;\n\npublic class {name} : IRequest<{response}>\n{{\n    public {name}(string name)\n    {{\n        Name = name;\n    }}\n\n    public string Name {{ get; }}\n}}\n";
+        using var sample = new Sample(
+            (Order, t => t.Replace("    private Order()", "    public int Version { get; }\n    public bool IsNamed => Name != string.Empty;\n\n    private Order()")),
+            ("Shop.Application/Orders/CountOrdersQuery.cs", _ => Request("CountOrdersQuery", "int")),
+            ("Shop.Application/Orders/ArchiveOrdersCommand.cs", _ => Request("ArchiveOrdersCommand", "Guid[]")));
+
+        sample.Run("Shop.Application/Orders/CountOrdersQuery.cs", 5, 14, "Create endpoint");
+        sample.Run("Shop.Application/Orders/ArchiveOrdersCommand.cs", 5, 14, "Create endpoint");
+
+        var controller = sample.Read("Shop.Api/Controllers.Orders/OrdersController.cs");
+        Assert.Contains("public async Task<int> CountOrdersAsync([FromQuery] string name)", controller);
+        Assert.Contains("public async Task<Guid[]> ArchiveOrdersAsync([FromBody] ArchiveOrdersCommand command)\n    {\n        return await _mediator.Send(command);", controller);
+        Assert.DoesNotContain("Dtos", controller);
+        sample.Run(Order, 5, 14, "Create query", "GetQuery");
+        sample.Run("Shop.Application/Orders/GetOrderQuery.cs", 9, 14, "Create endpoint");
+        var dto = sample.Read("Shop.Api/Controllers.Orders/Dtos/OrderDto.cs");
+        Assert.Contains("public string Name { get; }", dto);
+        Assert.DoesNotContain("Version", dto);
+        Assert.DoesNotContain("IsNamed", dto);
+    }
+
+    [Fact]
     public void MigrationCreatesTheAggregatesTable()
     {
-        using var sample = new Sample();
+        using var sample = new Sample(
+            (Address, t => t.Replace("    public string City { get; }", "    public string City { get; }\n    public decimal Fee { get; }")),
+            (Order, t => t.Replace("    public string? Note", "    public Address BillingAddress { get; private set; } = null!;\n    public string? Note")));
         sample.Run(Address, 3, 14, "Create value object");
         sample.Run(OrderStatus, 3, 14, "Create enum value", "PENDING");
 
@@ -252,7 +291,9 @@ public class JobTests
         Assert.Contains("Create.Table(\"Orders\").WithColumn(\"Id\",x=>x.AsGuid().NotNullable().PrimaryKey())", columns);
         Assert.Contains(".WithColumn(\"Name\",x=>x.AsString().NotNullable())", columns);
         Assert.Contains(".WithColumn(\"Status\",x=>x.AsString(250).NotNullable())", columns);
-        Assert.Contains(".WithColumn(\"Address_Street\",x=>x.AsString().NotNullable()).WithColumn(\"Address_City\",x=>x.AsString().NotNullable())", columns);
+        foreach (var property in new[] { "ShippingAddress", "BillingAddress" })
+            Assert.Contains($".WithColumn(\"{property}_Street\",x=>x.AsString().NotNullable()).WithColumn(\"{property}_City\",x=>x.AsString().NotNullable())", columns);
+        Assert.DoesNotContain("Fee", text);
         Assert.Contains(".WithColumn(\"Note\",x=>x.AsString().Nullable())", columns);
         Assert.Contains(".WithColumn(\"CreatedAt\",x=>x.AsDateTimeOffset().NotNullable());", columns);
         Assert.DoesNotContain("Events", text);
@@ -278,6 +319,22 @@ public class JobTests
             Assert.Equal(1, Count(text, statement));
 
         Assert.Empty(sample.Run(Order, 5, 14, "Create entity configuration"));
+    }
+
+    [Fact]
+    public void EntityConfigurationUpdatesTheExistingClassInTheConfiguredNamespace()
+    {
+        const string file = "Shop.Infrastructure/DataAccess/Configurations/OrderConfiguration.cs";
+        using var sample = new Sample(
+            ("Shop.codegen.xml", t => t.Replace("Shop.Infrastructure.Configurations", "Shop.Infrastructure.DataAccess.Configurations")),
+            (file, _ => "using Microsoft.EntityFrameworkCore;\nusing Microsoft.EntityFrameworkCore.Metadata.Builders;\nusing Shop.Domain.Orders;\n\nnamespace Shop.Infrastructure.DataAccess.Configurations;\n\npublic class OrdersConfiguration : IEntityTypeConfiguration<Order>\n{\n    public void Configure(EntityTypeBuilder<Order> builder)\n    {\n        builder.Property(x => x.Name).HasMaxLength(100);\n    }\n}\n"));
+
+        sample.Run(Order, 5, 14, "Create entity configuration");
+
+        var text = sample.Read(file);
+        Assert.Contains("builder.Property(x => x.Name).HasMaxLength(100);", text);
+        Assert.Contains("builder.ToTable(\"Orders\");", text);
+        Assert.Equal(1, Count(text, "class OrdersConfiguration"));
     }
 
     [Fact]

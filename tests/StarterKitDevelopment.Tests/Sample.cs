@@ -9,7 +9,8 @@ public sealed class Sample : IDisposable
     private readonly string _directory = Path.Combine(Path.GetTempPath(), "shop-" + Guid.NewGuid().ToString("N"));
     private readonly Solution _solution;
 
-    public Sample()
+    /// <param name="edits">Each rewrites a file of the copy, or writes a new one from "", before the solution is opened.</param>
+    public Sample(params (string File, Func<string, string> Edit)[] edits)
     {
         var root = AppContext.BaseDirectory;
         while (!System.IO.File.Exists(Path.Combine(root, "StarterKitDevelopment.sln"))) root = Path.GetDirectoryName(root)!;
@@ -19,6 +20,12 @@ public sealed class Sample : IDisposable
             var target = Path.Combine(_directory, Path.GetRelativePath(source, file));
             Directory.CreateDirectory(Path.GetDirectoryName(target)!);
             System.IO.File.Copy(file, target);
+        }
+        foreach (var (file, edit) in edits)
+        {
+            var path = Path.Combine(_directory, file);
+            Directory.CreateDirectory(Path.GetDirectoryName(path)!);
+            System.IO.File.WriteAllText(path, edit(System.IO.File.Exists(path) ? System.IO.File.ReadAllText(path) : ""));
         }
         _solution = Solution.Open(Path.Combine(_directory, "Shop.sln"));
     }

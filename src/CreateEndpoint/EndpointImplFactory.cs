@@ -100,7 +100,7 @@ public class EndpointImplFactory
         // Only a class declared in the solution, or an array of one, gets a DTO and a convert
         // method. Other types and no response at all produce none, and null here makes
         // CreateConvertMethod return null.
-        var endpointReturnDeclaration = requestResponseType.IsClassType() || requestResponseType is IArrayType 
+        var endpointReturnDeclaration = IsDtoNeeded()
             ? CreateEndpointReturnDeclaration(requestResponseType)
             : null;
         AddEndpoint(классКонтроллера, requestResponseType, endpointReturnDeclaration);
@@ -112,8 +112,7 @@ public class EndpointImplFactory
     {
         var responseClrName = requestResponseType.GetScalarType().GetClrName();
         var @class = _solution.GetClass(responseClrName.FullName);
-        // A type declared outside the solution, e.g. string or Guid[], gets no DTO.
-        var dto = @class?.GetSingleDeclaration() is null ? null : CreateDto(@class);
+        var dto = CreateDto(@class);
         return dto;
     }
     
@@ -318,13 +317,13 @@ public class EndpointImplFactory
             return "Task<Guid>";
         }
         
-        var responseClrName = responseType.GetScalarType().GetClrName();
-        var responseClass = _solution.GetClass(responseClrName.FullName);
-        if (responseClass?.GetSingleDeclaration() is null)
+        if (!IsDtoNeeded())
         {
             return "Task<" + responseType.GetPresentableName(CSharpLanguage.Instance) + ">";
         }
 
+        var responseClrName = responseType.GetScalarType().GetClrName();
+        var responseClass = _solution.GetClass(responseClrName.FullName);
         // A DTO file is generated and saved again on each call. CreateImplementation reaches here
         // for class responses both directly and through GetResponseImpl.
         var responseTypeImpl = CreateDto(responseClass);
@@ -344,6 +343,10 @@ public class EndpointImplFactory
         return responseType;
     }
     
+    /// <summary>
+    /// True for a class declared in the solution, or an array of one. A type declared outside it,
+    /// e.g. string or Guid[], gets no DTO.
+    /// </summary>
     private bool IsDtoNeeded()
     {
         var responseType = GetResponseType();

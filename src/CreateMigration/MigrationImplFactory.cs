@@ -149,9 +149,7 @@ public class Add{TableName}Table : Migration
             // Events is left out so it never becomes a column.
             foreach (IPropertyDeclaration propertyDeclaration in propertyDeclarations.Where(x => x.DeclaredName != "Events"))
             {
-                // When the type cannot be resolved, the lookup key falls back to empty, so the
-                // dictionary lookup returns false instead of throwing.
-                if (this._typeMappings.ContainsKey(propertyDeclaration.Type.GetScalarType()?.GetTypeElement()?.GetTypeElementQualifiedName() ?? string.Empty))
+                if (this.HasTypeMapping(propertyDeclaration))
                 {
                     string propSettings = this.GetPropSettings(propertyDeclaration);
 
@@ -204,7 +202,7 @@ public class Add{TableName}Table : Migration
             // skipped.
             foreach (IPropertyDeclaration innerPropertyDeclaration in classObject.PropertyDeclarations)
             {
-                if (!this._typeMappings.ContainsKey(innerPropertyDeclaration.Type.GetScalarType()?.GetTypeElement()?.GetTypeElementQualifiedName() ?? string.Empty))
+                if (!this.HasTypeMapping(innerPropertyDeclaration))
                 {
                     continue;
                 }
@@ -235,6 +233,13 @@ public class Add{TableName}Table : Migration
             propertyDeclaration.Type.NullableAnnotation == NullableAnnotation.Annotated
                 ? ".Nullable()"
                 : ".NotNullable()";
+
+        /// <summary>
+        /// When the type cannot be resolved, the lookup key falls back to empty, so this returns
+        /// false instead of throwing.
+        /// </summary>
+        private bool HasTypeMapping(IPropertyDeclaration propertyDeclaration) =>
+            this._typeMappings.ContainsKey(propertyDeclaration.Type.GetScalarType()?.GetTypeElement()?.GetTypeElementQualifiedName() ?? string.Empty);
 
         /// <summary>
         /// Callers must make sure the type is in the map. Otherwise the indexer throws.

@@ -199,8 +199,9 @@ namespace StarterKitDevelopment.CreateRequest
                 // Property types are copied from the method parameters and names Pascal-cased, so
                 // the properties line up with GetHandleMethodParameters.
                 // A parameter named id is already served by the Id property.
-                if (command.PropertyDeclarations.Any(x => x.DeclaredName == StringUtil.CamelToPascal(parameter.DeclaredName))) continue;
-                var prop = factory.CreatePropertyDeclaration(parameter.Type, StringUtil.CamelToPascal(parameter.DeclaredName));
+                var name = StringUtil.CamelToPascal(parameter.DeclaredName);
+                if (command.PropertyDeclarations.Any(x => x.DeclaredName == name)) continue;
+                var prop = factory.CreatePropertyDeclaration(parameter.Type, name);
                 prop.SetAccessRights(AccessRights.PUBLIC);
                 var getter = factory.CreateAccessorDeclaration(AccessorKind.GETTER, false);
                 prop.AddAccessorDeclarationBefore(getter);

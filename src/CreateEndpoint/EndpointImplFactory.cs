@@ -92,10 +92,10 @@ public class EndpointImplFactory
         var controller = GetController();
         // The controller is taken to be the first class in its file. Nested or extra classes
         // declared earlier would be chosen instead.
-        var классКонтроллера = controller.File.Descendants<IClassDeclaration>().First();
+        var controllerClass = controller.File.Descendants<IClassDeclaration>().First();
         // The element factory is bound to the controller's file, so every later Factory call
         // depends on this running first.
-        InitializeFactory(классКонтроллера);
+        InitializeFactory(controllerClass);
         var requestResponseType = GetResponseType(); 
         // Only a class declared in the solution, or an array of one, gets a DTO and a convert
         // method. Other types and no response at all produce none, and null here makes
@@ -103,7 +103,7 @@ public class EndpointImplFactory
         var endpointReturnDeclaration = IsDtoNeeded()
             ? CreateEndpointReturnDeclaration(requestResponseType)
             : null;
-        AddEndpoint(классКонтроллера, requestResponseType, endpointReturnDeclaration);
+        AddEndpoint(controllerClass, requestResponseType, endpointReturnDeclaration);
         
         return controller;
     }
@@ -158,8 +158,8 @@ public class EndpointImplFactory
         IMethodDeclaration convertMethod)
     {
         var parameters = _request.ConstructorDeclarations.First().ParameterDeclarations;
-        var type = "public async " + responseImpl + " " + _endpointMethodName + "()";
-        var endpoint = (IMethodDeclaration)Factory.CreateTypeMemberDeclaration(type);
+        var signature = "public async " + responseImpl + " " + _endpointMethodName + "()";
+        var endpoint = (IMethodDeclaration)Factory.CreateTypeMemberDeclaration(signature);
         var attribute = new AttributesFactory(controller).CreateAttribute("Microsoft.AspNetCore.Mvc.FromQueryAttribute");
         
         // Each parameter is copied so the request class's own constructor stays untouched. Every
@@ -186,8 +186,8 @@ public class EndpointImplFactory
 
     public IMethodDeclaration CreateByIdMethod(IType responseType, IMethodDeclaration convertMethod, string responseImpl)
     {
-        var type = "public async " + responseImpl + " " + _endpointMethodName + "(Guid id)";
-        var method = (IMethodDeclaration)Factory.CreateTypeMemberDeclaration(type);
+        var signature = "public async " + responseImpl + " " + _endpointMethodName + "(Guid id)";
+        var method = (IMethodDeclaration)Factory.CreateTypeMemberDeclaration(signature);
         
         var methodBody = Factory.CreateEmptyBlock();
         var scalarTypeName = StringUtil.PascalToCamel(responseType.GetScalarType().GetClrName().ShortName);
@@ -200,8 +200,8 @@ public class EndpointImplFactory
     
     private IMethodDeclaration CreateCommandMethod(string responseImpl, IClassDeclaration controller, IType responseType, IMethodDeclaration convertMethod)
     {
-        var type = "public async " + responseImpl + " " + _endpointMethodName + "()";
-        var method = (IMethodDeclaration)Factory.CreateTypeMemberDeclaration(type);
+        var signature = "public async " + responseImpl + " " + _endpointMethodName + "()";
+        var method = (IMethodDeclaration)Factory.CreateTypeMemberDeclaration(signature);
         // A public property named exactly "Id" switches the command to PUT "{id}". The route id
         // then also becomes a method parameter, alongside the [FromBody] command.
         var idProp = _request.PropertyDeclarations.FirstOrDefault(x => x.DeclaredName == "Id");
@@ -358,8 +358,8 @@ public class EndpointImplFactory
     {
         // GetSingleDeclaration requires the model to have exactly one declaration, so partial
         // classes are not supported.
-        var моделька = (IClassDeclaration)@class.GetSingleDeclaration();
-        var dtoImplFactory = new DtoImplFactory(моделька, _codeGenSettings, _solution, Namespace);
+        var model = (IClassDeclaration)@class.GetSingleDeclaration();
+        var dtoImplFactory = new DtoImplFactory(model, _codeGenSettings, _solution, Namespace);
         var dto = dtoImplFactory.CreateImplementation();
         var dtoName = @class.ShortName + "Dto.cs";
         // The DTO is written to

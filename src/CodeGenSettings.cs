@@ -63,11 +63,7 @@ public class CodeGenSettings
     public string ControllersImplProject => _value.ControllersImplProject;
     public string RequestInterface => _value.RequestInterface;
     public string RequestGenericInterface => _value.RequestGenericInterface;
-    /// <summary>
-    /// The property is spelled "MigrationsIml..." on the inner class, but the XML element is
-    /// "MigrationsImplNamespace".
-    /// </summary>
-    public string MigrationImplNamespace => _value.MigrationsImlNamespace;
+    public string MigrationImplNamespace => _value.MigrationsImplNamespace;
     public string ConfigurationImplNamespace => _value.ConfigurationImplNamespace;
     public string ConfigurationImplFolder => _value.ConfigurationImplFolder;
     public string DataAccessFolder => _value.DataAccessFolder;
@@ -89,7 +85,7 @@ public class CodeGenSettings
         public required string ConfigurationImplNamespace { get; init; }
 
         [XmlElement("MigrationsImplNamespace")]
-        public required string MigrationsImlNamespace { get; init; }
+        public required string MigrationsImplNamespace { get; init; }
 
         [XmlElement("MigrationsImplProject")]
         public required string MigrationsImplProject { get; init; }

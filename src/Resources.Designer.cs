@@ -115,11 +115,11 @@ namespace StarterKitDevelopment {
       }
     }
     
-    public static string CreateEndpointContextActionDecription
+    public static string CreateEndpointContextActionDescription
     {
       get
       {
-        return ResourceManager.GetString(nameof (CreateEndpointContextActionDecription));
+        return ResourceManager.GetString(nameof (CreateEndpointContextActionDescription));
       }
     }
     

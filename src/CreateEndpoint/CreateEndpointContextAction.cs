@@ -17,7 +17,7 @@ namespace StarterKitDevelopment.CreateEndpoint;
     Group = "C#",
     ResourceType = typeof(Resources),
     NameResourceName = nameof(Resources.CreateEndpointContextActionText),
-    DescriptionResourceName = nameof(Resources.CreateEndpointContextActionDecription),
+    DescriptionResourceName = nameof(Resources.CreateEndpointContextActionDescription),
     Priority = -10)]
 public class CreateEndpointContextAction : ContextActionBase
 {

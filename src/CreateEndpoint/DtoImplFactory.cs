@@ -34,17 +34,17 @@ public class DtoImplFactory
 
     public FileGenerationResult CreateImplementation()
     {
-        var r = GetDto();
-        var dto = r.File.Descendants<IClassDeclaration>().First();
+        var result = GetDto();
+        var dto = result.File.Descendants<IClassDeclaration>().First();
         // An existing DTO is returned as parsed, without adding properties or a constructor, so
         // code already in that file stays as it is.
-        if (r.IsNew)
+        if (result.IsNew)
         {
             AddProps(dto);
             AddConstructor(dto);
         }
 
-        return r;
+        return result;
     }
 
     private FileGenerationResult GetDto()

@@ -184,8 +184,8 @@ public class EntityConfigurationImplFactory(
             .First(x => x.ContainingProjectModule?.Name == settings.InfrastructureProject);
 
         var factory = CSharpElementFactory.GetInstance(module);
-        var configurationShortName = settings.ConfigurationImplNamespace + "." + ConfigurationName;
-        var configuration = solution.GetClass(configurationShortName);
+        var configurationFullName = settings.ConfigurationImplNamespace + "." + ConfigurationName;
+        var configuration = solution.GetClass(configurationFullName);
 
         if (configuration is not null)
         {

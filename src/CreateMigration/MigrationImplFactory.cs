@@ -24,7 +24,7 @@ namespace StarterKitDevelopment.CreateMigration
         private readonly IClassDeclaration _class;
         private readonly CodeGenSettings _settings;
         private readonly ISolution _solution;
-        private readonly string _dateTimeHash;
+        private readonly string _timeStamp;
         /// <summary>
         /// Keys are fully qualified CLR names and values are the FluentMigrator column-type calls.
         /// A property whose type is not listed here only gets a column if it is an enum value or a
@@ -42,11 +42,11 @@ namespace StarterKitDevelopment.CreateMigration
             IClassDeclaration @class,
             CodeGenSettings settings,
             ISolution solution,
-            string dateTimeHash)
+            string timeStamp)
         {
             this._class = @class;
             this._settings = settings;
-            this._dateTimeHash = dateTimeHash;
+            this._timeStamp = timeStamp;
             this._solution = solution;
             // Filled before any generation method runs, since ProcessProperties and
             // GetPropSettings read it.
@@ -112,7 +112,7 @@ namespace StarterKitDevelopment.CreateMigration
         }
 
         /// <summary>
-        /// The attribute takes the raw dateTimeHash text, so it must already be a valid numeric
+        /// The attribute takes the raw timeStamp text, so it must already be a valid numeric
         /// literal or the file will not parse.
         /// </summary>
         private ICSharpFile GetInitialMigration(CSharpElementFactory factory) // will be the migrationImpl file
@@ -120,7 +120,7 @@ namespace StarterKitDevelopment.CreateMigration
             ICSharpFile migrationImpl = factory.CreateFile(
             $@"namespace {_settings.MigrationImplNamespace};
 
-[Migration({_dateTimeHash})]
+[Migration({_timeStamp})]
 public class Add{TableName}Table : Migration
 {{
 }}");
@@ -140,9 +140,9 @@ public class Add{TableName}Table : Migration
         /// </summary>
         private string ProcessProperties()
         {
-            StringBuilder ifNotExistsStringBuilder = new StringBuilder();
+            StringBuilder stringBuilder = new StringBuilder();
 
-            ifNotExistsStringBuilder.AppendLine($"Create.Table(\"{TableName}\")");
+            stringBuilder.AppendLine($"Create.Table(\"{TableName}\")");
 
             TreeNodeCollection<IPropertyDeclaration> propertyDeclarations = _class.PropertyDeclarations;
 
@@ -160,29 +160,29 @@ public class Add{TableName}Table : Migration
                         propSettings += ".PrimaryKey()";
                     }
 
-                    string abc = $".WithColumn(\"{propertyDeclaration.DeclaredName}\", x => x";
+                    string column = $".WithColumn(\"{propertyDeclaration.DeclaredName}\", x => x";
 
-                    ifNotExistsStringBuilder.AppendLine(abc);
-                    ifNotExistsStringBuilder.AppendLine(propSettings);
+                    stringBuilder.AppendLine(column);
+                    stringBuilder.AppendLine(propSettings);
                     // This uses Append, not AppendLine, so the next ".WithColumn" or the final ";"
                     // continues on the same line.
-                    ifNotExistsStringBuilder.Append(")");
+                    stringBuilder.Append(")");
                 }
                 else if (propertyDeclaration.HasSuperType(this._settings.EnumValueFullyQualifiedName))
                 {
                     // process enum
-                    this.ProcessEnumValue(ifNotExistsStringBuilder, propertyDeclaration);
+                    this.ProcessEnumValue(stringBuilder, propertyDeclaration);
                 }
                 else if (propertyDeclaration.HasSuperType(this._settings.ValueObjectFullyQualifiedName))
                 {
                     // process value object
-                    this.ProcessValueObject(ifNotExistsStringBuilder, propertyDeclaration);
+                    this.ProcessValueObject(stringBuilder, propertyDeclaration);
                 }
             }
 
-            ifNotExistsStringBuilder.Append(";");
+            stringBuilder.Append(";");
 
-            string propertiesText = ifNotExistsStringBuilder.ToString();
+            string propertiesText = stringBuilder.ToString();
 
             return propertiesText;
         }

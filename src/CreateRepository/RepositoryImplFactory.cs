@@ -102,8 +102,8 @@ public interface {InterfaceName}
 }}";
             #endregion
 
-            var f = existingInterface?.GetSingleOrDefaultSourceFile();
-            return new FileGenerationResult(factory.CreateFile(f?.Document.GetText() ?? template), f);
+            var sourceFile = existingInterface?.GetSingleOrDefaultSourceFile();
+            return new FileGenerationResult(factory.CreateFile(sourceFile?.Document.GetText() ?? template), sourceFile);
         }
 
         private FileGenerationResult GetImplFile(CSharpElementFactory factory)
@@ -112,11 +112,11 @@ public interface {InterfaceName}
 
             if (existingImpl != null)
             {
-                var f = existingImpl.GetSingleOrDefaultSourceFile();
+                var sourceFile = existingImpl.GetSingleOrDefaultSourceFile();
                 // The existing file's text is re-parsed, so members already present stay and are
                 // replaced by name when regenerated.
                 var file = factory.CreateFile(existingImpl.GetSingleOrDefaultSourceFile().Document.GetText());
-                return new FileGenerationResult(file, f);
+                return new FileGenerationResult(file, sourceFile);
             }
 
             var template =
@@ -244,7 +244,7 @@ internal class {ImplName} : {InterfaceName}
         private void EnsureDbSetExists()
         {
             var factory = CSharpElementFactory.GetInstance(_codeGenSettings.DbContext.Module);
-            var factory2 = CSharpElementFactory.GetInstance(_class);
+            var classFactory = CSharpElementFactory.GetInstance(_class);
             var source = _codeGenSettings.DbContext.GetSingleOrDefaultSourceFile()!;
             var file = factory.CreateFile(source.Document.GetText());
             // Takes the first class in the context file as the context.
@@ -255,7 +255,7 @@ internal class {ImplName} : {InterfaceName}
                 return;
 
             // The import is added before the property so the DbSet type argument resolves.
-            file.AddImport(factory2.CreateUsingDirective(_class.GetContainingNamespaceDeclaration()?.DeclaredName));
+            file.AddImport(classFactory.CreateUsingDirective(_class.GetContainingNamespaceDeclaration()?.DeclaredName));
 
             var setProp = (IPropertyDeclaration)factory.CreateTypeMemberDeclaration($"public DbSet<$0> {DbSetName} {{ get; set; }}", dbsetType);
             dbContext.AddClassMemberDeclaration(setProp);

@@ -40,8 +40,8 @@ namespace StarterKitDevelopment.CreateRequest
         {
             // Elements must be created in the module of the project named by
             // CommandQueriesImplProject; First throws when no module belongs to that project.
-            var manager = _solution.GetPsiServices().Modules.GetModules().First(x => x.ContainingProjectModule?.Name == CodeGenSettings.CommandQueriesImplProject);
-            var factory = CSharpElementFactory.GetInstance(manager);
+            var module = _solution.GetPsiServices().Modules.GetModules().First(x => x.ContainingProjectModule?.Name == CodeGenSettings.CommandQueriesImplProject);
+            var factory = CSharpElementFactory.GetInstance(module);
 
             // A static method is treated as a factory that makes a new aggregate, anything else as
             // an update on an existing one; no declared element counts as non-static.

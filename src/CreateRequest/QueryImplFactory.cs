@@ -80,12 +80,12 @@ public class QueryImplFactory : RequestImplFactory
 		var cSharpElementFactory = CSharpElementFactory.GetInstance(request);
 		// $0 is replaced by ClassName in both the return type and the query type name, so this
 		// text must match the request name built by CreateRequest.
-		var returnStatement = (IMethodDeclaration)cSharpElementFactory.CreateTypeMemberDeclaration(
+		var handleMethod = (IMethodDeclaration)cSharpElementFactory.CreateTypeMemberDeclaration(
 			@$"public async Task<$0> Handle(Get$0Query query, CancellationToken cancellationToken)
 {{
    return await _{ClassName.ToLower()}Repository.ByIdAsync(query.Id);
 }}", ClassName);
-		handler.AddClassMemberDeclaration(returnStatement);
+		handler.AddClassMemberDeclaration(handleMethod);
 		
 		
 		// The handler is nested inside the request class, so every query file holds its own class
@@ -115,30 +115,30 @@ public class QueryImplFactory : RequestImplFactory
 			// returnsCollection pluralizes the name and adds "[]" to the response type: Order
 			// gives GetAllOrdersQuery : IRequest<Order[]>.
 			var request = CreateRequest(factory, "GetAll", true, _class.DeclaredName);
-			var getRequest = request.Descendants<IClassDeclaration>().First();
+			var getAllRequest = request.Descendants<IClassDeclaration>().First();
 			// Ids is added before the explicit constructor; a null Ids is passed straight through
 			// to GetAllAsync.
-			AddIdsProp(getRequest, factory);
-			CreateGetAllConstructor(getRequest, factory);
+			AddIdsProp(getAllRequest, factory);
+			CreateGetAllConstructor(getAllRequest, factory);
 
 			var cSharpElementFactory = CSharpElementFactory.GetInstance(request);
 
-			var handler = CreateHandler(factory, getRequest.DeclaredName, getAllReturnType);
-			var returnStatement = (IMethodDeclaration)cSharpElementFactory.CreateTypeMemberDeclaration(
-				@$"public async Task<{getAllReturnType}> Handle({getRequest.DeclaredName} query, CancellationToken cancellationToken)
+			var handler = CreateHandler(factory, getAllRequest.DeclaredName, getAllReturnType);
+			var handleMethod = (IMethodDeclaration)cSharpElementFactory.CreateTypeMemberDeclaration(
+				@$"public async Task<{getAllReturnType}> Handle({getAllRequest.DeclaredName} query, CancellationToken cancellationToken)
 {{
    return await _{ClassName.ToLower()}Repository.GetAllAsync(query.Ids);
 }}");
-			handler.AddClassMemberDeclaration(returnStatement);
+			handler.AddClassMemberDeclaration(handleMethod);
 			
-			getRequest.AddClassMemberDeclaration(handler);
+			getAllRequest.AddClassMemberDeclaration(handler);
 
 
 			AddImports(request, factory);
 
 			var path =
 				(((_solution.SolutionDirectory / CodeGenSettings.CommandQueriesImplProject) /
-					ClassName.Pluralize()) / $"{getRequest.NameIdentifier.Name}.cs");
+					ClassName.Pluralize()) / $"{getAllRequest.NameIdentifier.Name}.cs");
 			path.WriteAllText(request.GetText());
 			return path;
 		}

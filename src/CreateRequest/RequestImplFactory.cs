@@ -45,11 +45,11 @@ public abstract class RequestImplFactory
 	{
 		var className = returnsCollection ? ClassName.Pluralize() : ClassName;
 		// No returnType gives a bare IRequest; otherwise IRequest<T> or IRequest<T[]>.
-		var requestReturnStatement = returnType != null ? returnsCollection ? $"<{returnType}[]>" : $"<{returnType}>" : "";
+		var responseTypeArgument = returnType != null ? returnsCollection ? $"<{returnType}[]>" : $"<{returnType}>" : "";
 		
 		var request = factory.CreateFile($@"namespace {CodeGenSettings.CommandQueriesImplProject}.{FolderName};
 
-public class {actionName}{className}{RequestPostfix} : IRequest{requestReturnStatement}
+public class {actionName}{className}{RequestPostfix} : IRequest{responseTypeArgument}
 {{
 }}");
 		return request;

@@ -120,11 +120,11 @@ namespace StarterKitDevelopment.EnumValue
       if(_class.PropertyDeclarations.Any(x => x.DeclaredName == "PossibleValues"))
         return;
       
-      var potValProperty = ElementFactory.CreatePropertyDeclaration(type, "PossibleValues");
-      potValProperty.SetAccessRights(AccessRights.PROTECTED);
-      potValProperty.SetBodyExpression(ElementFactory.CreateExpression("$0", property.DeclaredElement));
-      potValProperty.SetOverride(true);
-      ModificationUtil.AddChildBefore(Body.LastChild, potValProperty);
+      var possibleValuesOverride = ElementFactory.CreatePropertyDeclaration(type, "PossibleValues");
+      possibleValuesOverride.SetAccessRights(AccessRights.PROTECTED);
+      possibleValuesOverride.SetBodyExpression(ElementFactory.CreateExpression("$0", property.DeclaredElement));
+      possibleValuesOverride.SetOverride(true);
+      ModificationUtil.AddChildBefore(Body.LastChild, possibleValuesOverride);
     }
 
     private void AddPublicConstructor()

@@ -27,7 +27,7 @@ public class FileProcessor
 
     private void RefreshFile(FileGenerationResult generatedFile, ISolution solution)
     {
-        var psiService = solution.GetPsiServices().GetComponent<ChangeManager>();
+        var changeManager = solution.GetPsiServices().GetComponent<ChangeManager>();
 
         var changeSet = new InvalidateCacheChange(
             solution.GetComponent<SymbolCache>(),
@@ -36,9 +36,9 @@ public class FileProcessor
         );
 
         // OnProviderChanged is called under the write lock.
-        using var writeLokCookie = WriteLockCookie.Create();
+        using var writeLockCookie = WriteLockCookie.Create();
 
-        psiService.OnProviderChanged(
+        changeManager.OnProviderChanged(
                 solution,
                 changeSet,
                 SimpleTaskExecutor.Instance

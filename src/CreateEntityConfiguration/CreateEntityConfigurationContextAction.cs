@@ -1,5 +1,4 @@
 using System;
-using Descriptors = StarterKitDevelopment.Resources;
 using JetBrains.Application.Progress;
 using JetBrains.ReSharper.Feature.Services.ContextActions;
 using JetBrains.ReSharper.Feature.Services.CSharp.ContextActions;
@@ -16,9 +15,9 @@ namespace StarterKitDevelopment.CreateEntityConfiguration
 {
     [ContextAction(
         Group = "C#",
-        ResourceType = typeof(Descriptors),
-        NameResourceName = nameof(Descriptors.CreateEntityConfigurationContextActionText),
-        DescriptionResourceName = nameof(Descriptors.CreateEntityConfigurationContextActionDescription),
+        ResourceType = typeof(Resources),
+        NameResourceName = nameof(Resources.CreateEntityConfigurationContextActionText),
+        DescriptionResourceName = nameof(Resources.CreateEntityConfigurationContextActionDescription),
         Priority = -10)]
     public class CreateEntityConfigurationContextAction : ContextActionBase
     {
@@ -72,7 +71,7 @@ namespace StarterKitDevelopment.CreateEntityConfiguration
             return null;
         }
 
-        public override string Text => Descriptors.CreateEntityConfigurationContextActionText;
+        public override string Text => Resources.CreateEntityConfigurationContextActionText;
 
         /// <summary>
         /// The action is offered only when the selected declaration is a class that implements the

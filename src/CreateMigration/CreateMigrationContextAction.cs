@@ -9,19 +9,19 @@ using JetBrains.TextControl;
 using JetBrains.Util;
 using StarterKitDevelopment.Common;
 using StarterKitDevelopment.File;
-using IContextActionDataProvider = JetBrains.ReSharper.Feature.Services.CSharp.ContextActions.ICSharpContextActionDataProvider;
+using JetBrains.ReSharper.Feature.Services.CSharp.ContextActions;
 
 namespace StarterKitDevelopment.CreateMigration;
 
 [ContextAction(Group = "C#", NameResourceName = nameof(Resources.CreateMigrationContextActionText), DescriptionResourceName = nameof(Resources.CreateMigrationContextActionDescription), ResourceType = typeof(Resources), Priority = -10)]
 public class CreateMigrationContextAction : ContextActionBase
 {
-    private readonly IContextActionDataProvider _provider;
+    private readonly ICSharpContextActionDataProvider _provider;
     private FileProcessor? _fileProcessor;
 
     private FileProcessor FileProcessor => _fileProcessor ??= new FileProcessor();
 
-    public CreateMigrationContextAction(IContextActionDataProvider provider)
+    public CreateMigrationContextAction(ICSharpContextActionDataProvider provider)
     {
         _provider = provider;
     }

@@ -36,7 +36,7 @@ namespace StarterKitDevelopment.CreateMigration
         /// Up, Down and the class name all read this, so the table they create, drop and name
         /// always match. For example, Order gives Orders and the class AddOrdersTable.
         /// </summary>
-        private string TableName => ((IDeclaration)_class).DeclaredName.Pluralize();
+        private string TableName => _class.DeclaredName.Pluralize();
 
         public MigrationImplFactory(
             IClassDeclaration @class,
@@ -90,10 +90,10 @@ namespace StarterKitDevelopment.CreateMigration
 
             // The whole fluent chain is one statement ending in ";", so it is parsed with a single
             // CreateStatement call.
-            var newStatement = factory.CreateStatement(this.ProcessProperties(), Array.Empty<object>());
-            block.AddStatementBefore<ICSharpStatement>(newStatement, null);
+            var newStatement = factory.CreateStatement(this.ProcessProperties());
+            block.AddStatementBefore(newStatement, null);
 
-            ((ICSharpFunctionDeclaration)upMethod).SetBody(block);
+            upMethod.SetBody(block);
 
             migration.AddOrReplaceMethodDeclaration(upMethod);
         }
@@ -115,7 +115,7 @@ namespace StarterKitDevelopment.CreateMigration
         /// The attribute takes the raw timeStamp text, so it must already be a valid numeric
         /// literal or the file will not parse.
         /// </summary>
-        private ICSharpFile GetInitialMigration(CSharpElementFactory factory) // will be the migrationImpl file
+        private ICSharpFile GetInitialMigration(CSharpElementFactory factory)
         {
             ICSharpFile migrationImpl = factory.CreateFile(
             $@"namespace {_settings.MigrationImplNamespace};
@@ -144,10 +144,8 @@ public class Add{TableName}Table : Migration
 
             stringBuilder.AppendLine($"Create.Table(\"{TableName}\")");
 
-            TreeNodeCollection<IPropertyDeclaration> propertyDeclarations = _class.PropertyDeclarations;
-
             // Events is left out so it never becomes a column.
-            foreach (IPropertyDeclaration propertyDeclaration in propertyDeclarations.Where(x => x.DeclaredName != "Events"))
+            foreach (IPropertyDeclaration propertyDeclaration in _class.PropertyDeclarations.Where(x => x.DeclaredName != "Events"))
             {
                 if (this.HasTypeMapping(propertyDeclaration))
                 {
@@ -170,21 +168,17 @@ public class Add{TableName}Table : Migration
                 }
                 else if (propertyDeclaration.HasSuperType(this._settings.EnumValueFullyQualifiedName))
                 {
-                    // process enum
                     this.ProcessEnumValue(stringBuilder, propertyDeclaration);
                 }
                 else if (propertyDeclaration.HasSuperType(this._settings.ValueObjectFullyQualifiedName))
                 {
-                    // process value object
                     this.ProcessValueObject(stringBuilder, propertyDeclaration);
                 }
             }
 
             stringBuilder.Append(";");
 
-            string propertiesText = stringBuilder.ToString();
-
-            return propertiesText;
+            return stringBuilder.ToString();
         }
 
         private void ProcessValueObject(

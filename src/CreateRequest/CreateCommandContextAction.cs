@@ -59,7 +59,7 @@ namespace StarterKitDevelopment.CreateRequest
             // has changed, they may be null here.
             var factory = new CommandImplFactory(Method, settings, solution);
 
-            // 1. The file is written where the project was set up
+            // The file is written where the project was set up
             using (WriteLockCookie.Create())
             {
                 var file = factory.CreateImplementation();
@@ -74,7 +74,7 @@ namespace StarterKitDevelopment.CreateRequest
                 // Writing the text replaces any existing file at that path without warning.
                 path.WriteAllText(file.GetText());
 
-                // 2. Added to the solution in IDE
+                // It is then added to the solution in the IDE
                 DocumentBindingUtil.SyncDocumentsWithFiles(solution, new[] { path });
             }
 

@@ -98,7 +98,7 @@ public class QueryImplFactory : RequestImplFactory
 		// overwritten if it exists.
 		var path =
 			(((_solution.SolutionDirectory / CodeGenSettings.CommandQueriesImplProject) / ClassName.Pluralize()) /
-				$"{((ICSharpTypeDeclaration)getByIdRequest).NameIdentifier.Name}.cs");
+				$"{getByIdRequest.NameIdentifier.Name}.cs");
 		path.WriteAllText(request.GetText());
 		return path;
 	}

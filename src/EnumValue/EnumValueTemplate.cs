@@ -153,7 +153,7 @@ namespace StarterKitDevelopment.EnumValue
       var method = ef.CreateMethodDeclaration("Clone", _class);
       method.SetAccessRights(AccessRights.PUBLIC);
       var statement = ef.CreateReturnStatement(ef.CreateConstructorInvocationStatement("Value"));
-      ((ICSharpFunctionDeclaration)method).Body.AddStatementAfter(statement, null);
+      method.Body.AddStatementAfter(statement, null);
       // Clone is added or replaced on every run, so it tracks the current generated shape.
       _class.AddOrReplaceMethodDeclaration(method);
     }

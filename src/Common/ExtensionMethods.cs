@@ -162,10 +162,10 @@ namespace StarterKitDevelopment.Common
         {
             // Matching is by name only, so with overloads the first declaration with that name is
             // replaced whatever its parameters.
-            var md = @class.MethodDeclarations.FirstOrDefault(x => x.DeclaredName == method.DeclaredName);
-            if (md != null)
+            var existing = @class.MethodDeclarations.FirstOrDefault(x => x.DeclaredName == method.DeclaredName);
+            if (existing != null)
             {
-                @class.ReplaceClassMemberDeclaration(md, method);
+                @class.ReplaceClassMemberDeclaration(existing, method);
             }
             else
                 @class.AddClassMemberDeclaration(method);
@@ -175,10 +175,10 @@ namespace StarterKitDevelopment.Common
         {
             // A constructor is replaced only when one with the same access rights exists;
             // otherwise another constructor is added beside the current ones.
-            var md = @class.ConstructorDeclarations.FirstOrDefault(x => x.DeclaredName == constructor.DeclaredName && x.GetAccessRights() == constructor.GetAccessRights());
-            if (md != null)
+            var existing = @class.ConstructorDeclarations.FirstOrDefault(x => x.DeclaredName == constructor.DeclaredName && x.GetAccessRights() == constructor.GetAccessRights());
+            if (existing != null)
             {
-                @class.ReplaceClassMemberDeclaration(md, constructor);
+                @class.ReplaceClassMemberDeclaration(existing, constructor);
             }
             else
                 @class.AddClassMemberDeclaration(constructor);
@@ -186,10 +186,10 @@ namespace StarterKitDevelopment.Common
 
         public static void AddOrReplaceFieldDeclaration(this IClassDeclaration @class, IFieldDeclaration field)
         {
-            var f = @class.FieldDeclarations.FirstOrDefault(x => x.DeclaredName == field.DeclaredName);
-            if (f != null)
+            var existing = @class.FieldDeclarations.FirstOrDefault(x => x.DeclaredName == field.DeclaredName);
+            if (existing != null)
             {
-                @class.ReplaceClassMemberDeclaration(f, field);
+                @class.ReplaceClassMemberDeclaration(existing, field);
             }
             else
                 @class.AddClassMemberDeclaration(field);

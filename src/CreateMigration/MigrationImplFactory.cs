@@ -229,19 +229,21 @@ public class Add{TableName}Table : Migration
                 : ".NotNullable()";
 
         /// <summary>
-        /// When the type cannot be resolved, the lookup key falls back to empty, so this returns
-        /// false instead of throwing.
+        /// When the type cannot be resolved, the lookup key falls back to empty, which no mapping
+        /// has.
         /// </summary>
+        private string GetTypeMappingKey(IPropertyDeclaration propertyDeclaration) =>
+            propertyDeclaration.Type.GetScalarType()
+                ?.GetTypeElement()
+                ?.GetTypeElementQualifiedName() ?? string.Empty;
+
         private bool HasTypeMapping(IPropertyDeclaration propertyDeclaration) =>
-            this._typeMappings.ContainsKey(propertyDeclaration.Type.GetScalarType()?.GetTypeElement()?.GetTypeElementQualifiedName() ?? string.Empty);
+            this._typeMappings.ContainsKey(this.GetTypeMappingKey(propertyDeclaration));
 
         /// <summary>
         /// Callers must make sure the type is in the map. Otherwise the indexer throws.
         /// </summary>
         private string GetPropSettings(IPropertyDeclaration propertyDeclaration) =>
-            this._typeMappings[
-                propertyDeclaration.Type.GetScalarType()
-                    ?.GetTypeElement()
-                    ?.GetTypeElementQualifiedName() ?? string.Empty] + "\r\n" + this.GetPropertyNullableOption(propertyDeclaration);
+            this._typeMappings[this.GetTypeMappingKey(propertyDeclaration)] + "\r\n" + this.GetPropertyNullableOption(propertyDeclaration);
     }
 }
